@@ -6,6 +6,8 @@ using System.Web.UI;
 using System.Web.Routing;
 using System.Web.SessionState;
 
+[assembly: PreApplicationStartMethod(typeof(MiniProfilerWebFormsEnabler.BootStrapper), "Initialize")]
+
 namespace MiniProfilerWebFormsEnabler
 {
     public class BootStrapper

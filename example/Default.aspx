@@ -1,0 +1,8 @@
+<%@ Page Language="C#" %>
+<html>
+<body>
+    <form runat="server">
+        Default.aspx
+    </form>
+</body>
+</html>
