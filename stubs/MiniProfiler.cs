@@ -42,19 +42,21 @@ namespace StackExchange.Profiling
 
         public static void Stop()
         {
-            if (Current != null)
+            MiniProfiler profiler = Current;
+            if (profiler != null)
             {
-                Current.clock.Stop();
+                profiler.clock.Stop();
             }
         }
 
         public static IHtmlString RenderIncludes(RenderPosition position)
         {
-            if (Current == null)
+            MiniProfiler profiler = Current;
+            if (profiler == null)
             {
                 return new HtmlString(String.Empty);
             }
-            return new HtmlString("<script data-mini-profiler-id=\"" + Current.id + "\" data-position=\"" + position.ToString().ToLowerInvariant() + "\"></script>");
+            return new HtmlString("<script data-mini-profiler-id=\"" + profiler.id + "\" data-position=\"" + position.ToString().ToLowerInvariant() + "\"></script>");
         }
     }
 }
