@@ -87,6 +87,9 @@ namespace MiniProfilerWebFormsEnabler
     {
         public const String MINI_PROFILER_ENABLED_SESSION_KEY = "MiniProfilerEnabled";
 
+        // Who may switch MiniProfiler on or off for their session: local requests, unless the site sets its own rule
+        public static Func<HttpContext, Boolean> Authorize = context => context.Request.IsLocal;
+
         private RequestContext requestContext;
 
         public MiniProfilerHttpHandler() {}
@@ -104,6 +107,12 @@ namespace MiniProfilerWebFormsEnabler
         public void ProcessRequest(HttpContext context)
         {
             Boolean enabled = (Boolean)context.Items[MiniProfilerRouteHandler.ENABLED_KEY];
+
+            if (!Authorize(context))
+            {
+                context.Response.StatusCode = 403;
+                return;
+            }
 
             if (context.Session != null)
             {
