@@ -16,7 +16,7 @@ namespace MiniProfilerWebFormsEnabler
         {
             DynamicModuleUtility.RegisterModule(typeof(MiniProfilerHttpModule));
 
-            RouteTable.Routes.Add("MiniProfilerWebFormsEnablerRoute", new Route("MiniProfiler/{enabled}", new MiniProfilerRouteHandler()));
+            RouteTable.Routes.Add("MiniProfilerWebFormsEnablerRoute", new Route("MiniProfiler/{enabled}", null, new RouteValueDictionary { { MiniProfilerRouteHandler.ENABLED_KEY, "true|false" } }, new MiniProfilerRouteHandler()));
         }
     }
 
