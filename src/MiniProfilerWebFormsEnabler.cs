@@ -77,7 +77,7 @@ namespace MiniProfilerWebFormsEnabler
                 if (enabled)
                 {
                     Page page = sender as Page;
-                    page.ClientScript.RegisterStartupScript((sender as Page).GetType(), "MiniProfilerStartupScript", MiniProfiler.RenderIncludes(RenderPosition.Right).ToHtmlString());
+                    page.ClientScript.RegisterStartupScript(page.GetType(), "MiniProfilerStartupScript", MiniProfiler.RenderIncludes(RenderPosition.Right).ToHtmlString());
                 }
             }
         }
